@@ -15,7 +15,7 @@ var sceneFont = new TMP_FontAsset { name = "LiberationSans SDF" };
 
 // Texts serialized in a scene: set before the plugin starts, the TMP texts not enabled yet.
 var sceneTexts = strings.Select((s, i) => new TextMeshProUGUI { name = "scene TMP " + i, font = sceneFont, text = s, enabled = false }).ToArray();
-foreach (var (s, i) in strings.Select((s, i) => (s, i))) new Text { name = "scene Text " + i, font = new Font("Arial"), text = s };
+for (int i = 0; i < strings.Length; i++) new Text { name = "scene Text " + i, font = new Font("Arial"), text = strings[i] };
 
 var plugin = new WereCleanerJP.Plugin();
 plugin.SendMessage("Awake");

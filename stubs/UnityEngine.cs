@@ -50,7 +50,7 @@ namespace UnityEngine
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) { return new Font(fontnames[0]); }
     }
 
-    public struct Vector2 { public float x, y; }
+    public struct Vector2 { public float x; }
     public struct Rect { public float width; }
     public class RectTransform { public Rect rect; }
 }
