@@ -29,8 +29,8 @@ Show("four frames of 0.5 s");
 var live = strings.Select((s, i) => new TextMeshProUGUI { name = "live TMP " + i, font = sceneFont }).ToArray();
 for (int i = 0; i < strings.Length; i++) live[i].text = strings[i];
 Show("each string set through a live TMP text's setter");
-for (int i = 0; i < strings.Length; i++) live[i].SetText(strings[i]);
-Show("each string set again through SetText");
+for (int i = 0; i < strings.Length; i++) live[i].SetText(strings[(i + 1) % strings.Length]);
+Show("each live TMP text given the next string through SetText");
 
 var clockIn = new ClockInScript
 {

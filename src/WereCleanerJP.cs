@@ -24,6 +24,7 @@ namespace WereCleanerJP
         internal static Dictionary<string, string> Names = new Dictionary<string, string>();
         private static readonly HashSet<string> dumped = new HashSet<string>();
         private static readonly Dictionary<string, string> cache = new Dictionary<string, string>();
+        internal static readonly HashSet<TMP_Text> NoWrap = new HashSet<TMP_Text>();
         internal static TMP_FontAsset JpFont;
         internal static Font OsFont;
         internal static bool Dump;
@@ -272,9 +273,11 @@ namespace WereCleanerJP
             Plugin.FixFont(__instance);
             // Keeps short single-line Japanese labels of up to 10 characters from wrapping.
             // Japanese has no spaces, so a narrow box could otherwise break them between any two
-            // characters.
+            // characters. Wrapping turned off here is turned back on when other text replaces the
+            // label.
             if (value != null && value.Length <= 10 && value.IndexOf('\n') < 0 && Plugin.HasCjk(value))
-                __instance.enableWordWrapping = false;
+            { if (__instance.enableWordWrapping) { __instance.enableWordWrapping = false; Plugin.NoWrap.Add(__instance); } }
+            else if (Plugin.NoWrap.Remove(__instance)) __instance.enableWordWrapping = true;
         }
     }
 
@@ -282,7 +285,12 @@ namespace WereCleanerJP
     internal static class P_TmpSetText
     {
         static void Prefix(TMP_Text __instance, ref string sourceText)
-        { sourceText = Plugin.T(sourceText); Plugin.FixFont(__instance); }
+        {
+            sourceText = Plugin.T(sourceText); Plugin.FixFont(__instance);
+            // A longer text turns back on the wrapping that P_TmpText turned off for a short label.
+            if ((sourceText == null || sourceText.Length > 10 || sourceText.IndexOf('\n') >= 0 || !Plugin.HasCjk(sourceText)) && Plugin.NoWrap.Remove(__instance))
+                __instance.enableWordWrapping = true;
+        }
     }
 
     [HarmonyPatch(typeof(TextMeshProUGUI), "OnEnable")]

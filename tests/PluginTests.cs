@@ -85,6 +85,12 @@ public class PluginTests
         Assert.Equal("スタート", t.text);
         Assert.False(t.enableWordWrapping);
         Assert.Contains(t.font.fallbackFontAssetTable, f => f.name == "NotoSansJP-JP");
+        // A longer text in the same box wraps again, through the setter and through SetText.
+        t.text = "Press any key\nto continue";
+        Assert.True(t.enableWordWrapping);
+        t.text = "Start";
+        t.SetText("Press any key\nto continue");
+        Assert.True(t.enableWordWrapping);
         var set = new TextMeshProUGUI { font = new TMP_FontAsset() };
         set.SetText("Press any key\nto continue");
         Assert.Equal("キーを押して\n続行", set.text);
