@@ -143,9 +143,9 @@ namespace WereCleanerJP
                 var m = LineRx.Match(lines[i]);
                 if (!m.Success || m.Groups[2].Length == 0) continue;
                 string core = m.Groups[2].Value;
-                string t2 = TranslateWhole(core);
-                if (ReferenceEquals(t2, core)) continue;
-                lines[i] = m.Groups[1].Value + t2 + m.Groups[3].Value;
+                string translated = TranslateWhole(core);
+                if (ReferenceEquals(translated, core)) continue;
+                lines[i] = m.Groups[1].Value + translated + m.Groups[3].Value;
                 changed = true;
             }
             return changed ? string.Join("\n", lines) : s;
@@ -162,11 +162,11 @@ namespace WereCleanerJP
             if (Dict.TryGetValue(core, out d)) return s.Substring(0, a) + d + s.Substring(b);
             // Patterns are tried in file order and the first match wins. The template replaces the
             // whole core even when the pattern matches only part of it.
-            foreach (var rr in Rx)
+            foreach (var rule in Rx)
             {
-                var m = rr.Key.Match(core);
+                var m = rule.Key.Match(core);
                 if (!m.Success) continue;
-                var tmpl = rr.Value;
+                var tmpl = rule.Value;
                 // Groups are replaced from highest to lowest so that \1 does not consume the start
                 // of \10 or \12.
                 for (int g = m.Groups.Count - 1; g >= 1; g--)
@@ -198,8 +198,8 @@ namespace WereCleanerJP
                 try
                 {
                     string ttf = Path.Combine(Dir, "NotoSansJP-Regular.ttf");
-                    var osUpscale = new Font(ttf);
-                    JpFont = TMP_FontAsset.CreateFontAsset(osUpscale, 90, 9,
+                    var ttfFont = new Font(ttf);
+                    JpFont = TMP_FontAsset.CreateFontAsset(ttfFont, 90, 9,
                         UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, 2048, 2048,
                         AtlasPopulationMode.Dynamic, true);
                     if (JpFont != null)
@@ -330,9 +330,9 @@ namespace WereCleanerJP
         {
             try
             {
-                var cv = HarmonyLib.Traverse.Create(__instance);
-                var list = cv.Field("conversationToPlay").GetValue<List<ConversationPiece>>();
-                int i = cv.Field("currentLine").GetValue<int>();
+                var traverse = HarmonyLib.Traverse.Create(__instance);
+                var list = traverse.Field("conversationToPlay").GetValue<List<ConversationPiece>>();
+                int i = traverse.Field("currentLine").GetValue<int>();
                 if (list == null || i < 0 || i >= list.Count) return;
                 var p = list[i];
                 // Writes the translation back into the conversation list before the line is shown.
@@ -355,8 +355,8 @@ namespace WereCleanerJP
             if (!Plugin.HasCjk(__0)) return true;
             try
             {
-                var cv = HarmonyLib.Traverse.Create(__instance);
-                TMP_Text temp = cv.Field("tempText").GetValue<TMP_Text>();
+                var traverse = HarmonyLib.Traverse.Create(__instance);
+                TMP_Text temp = traverse.Field("tempText").GetValue<TMP_Text>();
                 if (temp == null) return true;
                 temp.enabled = true;
                 float width = temp.rectTransform.rect.width;
