@@ -330,7 +330,7 @@ namespace WereCleanerJP
         {
             try
             {
-                var traverse = HarmonyLib.Traverse.Create(__instance);
+                var traverse = Traverse.Create(__instance);
                 var list = traverse.Field("conversationToPlay").GetValue<List<ConversationPiece>>();
                 int i = traverse.Field("currentLine").GetValue<int>();
                 if (list == null || i < 0 || i >= list.Count) return;
@@ -355,7 +355,7 @@ namespace WereCleanerJP
             if (!Plugin.HasCjk(__0)) return true;
             try
             {
-                var traverse = HarmonyLib.Traverse.Create(__instance);
+                var traverse = Traverse.Create(__instance);
                 TMP_Text temp = traverse.Field("tempText").GetValue<TMP_Text>();
                 if (temp == null) return true;
                 temp.enabled = true;
@@ -363,10 +363,9 @@ namespace WereCleanerJP
                 if (width <= 1f) { temp.enabled = false; return true; }
                 var sb = new StringBuilder();
                 var cur = new StringBuilder();
-                string txt = __0;
-                for (int i = 0; i < txt.Length; i++)
+                for (int i = 0; i < __0.Length; i++)
                 {
-                    char c = txt[i];
+                    char c = __0[i];
                     if (cur.Length == 0)
                     {
                         // Spaces at the start of a line are dropped.
